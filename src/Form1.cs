@@ -1,0 +1,39 @@
+using System.ComponentModel;
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace ColorWatcher
+{
+    /// <summary>
+    /// Program runs its message loop without creating this form.
+    /// </summary>
+    public class Form1: System.Windows.Forms.Form
+    {
+        private System.ComponentModel.IContainer components = null;
+
+        public Form1()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Standard designer dispose pattern: components are released only when disposing
+        /// explicitly.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && (components != null))
+            {
+                components.Dispose();
+            }
+            base.Dispose(disposing);
+        }
+
+        private void InitializeComponent()
+        {
+            this.components = new System.ComponentModel.Container();
+            this.AutoScaleMode = System.Windows.Forms.AutoScaleMode.Font;
+            this.Text = "Form1";
+        }
+    }
+}
