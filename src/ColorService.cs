@@ -276,7 +276,7 @@ namespace ColorWatcher
             await Task.Run(() =>
             {                
                 btConnect_Click();
-                // Scanning continues every 2000 ms after a connection as well.
+                // Scanning continues every 2000 ms after a connection as well, until the app is launched.
                 scanBTTimer.Change(btScanFeq, Timeout.Infinite);
             });
         }
@@ -352,6 +352,7 @@ namespace ColorWatcher
                             {
                                 bColorKingOpend = true;
                                 OpenColorKing();
+                                StopBluetoothScan();
 
                             }
                             currentColor = readColor;
