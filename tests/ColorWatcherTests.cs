@@ -38,7 +38,7 @@ public class ColorWatcherTests
             Assert.Equal(0, watcher.Count("ColorKingLV Found"));
             watcher.Colour(0x40, 0x50, 0x60, counter: 2);
             Assert.Equal(1, watcher.Count("ColorKingLV Found"));
-            watcher.WaitUntil(() => Process.GetProcessesByName("ColorKingLV").Length > 0, "the app runs");
+            watcher.WaitForApp();
             Thread.Sleep(2500); // two app checks, which must see it running
             watcher.Colour(0x70, 0x80, 0x90, counter: 3);
             Assert.Equal(1, watcher.Count("ColorKingLV Found"));
@@ -93,7 +93,7 @@ public class ColorWatcherTests
             watcher.Colour(0x10, 0x20, 0x30, counter: 1);
             watcher.Colour(0x40, 0x50, 0x60, counter: 2);
             watcher.WaitFor("StopBluetoothScan :", 1);
-            watcher.WaitUntil(() => Process.GetProcessesByName("ColorKingLV").Length > 0, "the app runs");
+            watcher.WaitForApp();
             watcher.EndApp();
             watcher.WaitFor("CreateBTScanWatcher at", 2);
             watcher.Colour(0x70, 0x80, 0x90, counter: 3);
@@ -157,6 +157,8 @@ public class ColorWatcherTests
             for (var deadline = DateTime.Now.AddSeconds(20); !done(); Thread.Sleep(100))
                 Assert.True(DateTime.Now < deadline, "timed out waiting for " + what + "; log:\n" + Log);
         }
+
+        public void WaitForApp() => WaitUntil(() => Process.GetProcessesByName("ColorKingLV").Length > 0, "the app to run");
 
         public void EndApp()
         {
