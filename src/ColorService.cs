@@ -141,7 +141,7 @@ namespace ColorWatcher
                 {
                     WriteToFile("ColorKingLV Found " + colorKingPath);
                     
-                    var proc = new Process()
+                    using (var proc = new Process()
                     {
                         StartInfo = new ProcessStartInfo
                         {
@@ -149,8 +149,8 @@ namespace ColorWatcher
                             FileName = colorKingPath,
                             CreateNoWindow = true,
                         }
-                    };
-                    proc.Start();
+                    })
+                        proc.Start();
                 }
                 catch (Exception e)
                 {
@@ -238,7 +238,7 @@ namespace ColorWatcher
             catch (Exception e)
             {
 
-                WriteToFile(" WriteToFile Error " + e.Message);
+                Console.Error.WriteLine(" WriteToFile Error " + e.Message);
             }
         }
         #endregion LogToFile
@@ -289,7 +289,7 @@ namespace ColorWatcher
             var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(usagePage, usageId, vendorId, productId));
             if (devices.Count > 0)
             {
-                hidDevice = await HidDevice.FromIdAsync(devices.ElementAt(0).Id, Windows.Storage.FileAccessMode.Read);
+                hidDevice = hidDevice ?? await HidDevice.FromIdAsync(devices.ElementAt(0).Id, Windows.Storage.FileAccessMode.Read);
                 // A null result leaves the status unchanged, so the next scan tries again.
                 if (hidDevice != null)
                     coreBTStatus = CoreBTStatus.Connected;
@@ -310,7 +310,7 @@ namespace ColorWatcher
         {
             byte[] data = new byte[eventArgs.CharacteristicValue.Length];
             DataReader.FromBuffer(eventArgs.CharacteristicValue).ReadBytes(data);
-            WriteToFile("Read Color From GATT " + data);
+            WriteToFile("Read Color From GATT " + BitConverter.ToString(data));
             OpenColorKing();
         }
 

@@ -86,6 +86,16 @@ public class ColorWatcherTests
     }
 
     [Fact]
+    public void UnwritableLogFolderLeavesTheWatcherRunning()
+    {
+        using (var watcher = new Watcher(withApp: false, blockLog: true))
+        {
+            Thread.Sleep(3000);
+            Assert.True(watcher.Running, "ColorWatcher ended when the log could not be written");
+        }
+    }
+
+    [Fact]
     public void ScanStopsWhileTheAppRunsAndComesBack()
     {
         using (var watcher = new Watcher(withApp: true))
@@ -107,9 +117,11 @@ public class ColorWatcherTests
         private readonly string dir = Path.Combine(Path.GetTempPath(), "ColorWatcherTest" + Guid.NewGuid().ToString("N"));
         private readonly Process process;
 
-        public Watcher(bool withApp)
+        public Watcher(bool withApp, bool blockLog = false)
         {
             Directory.CreateDirectory(Path.Combine(dir, "hid"));
+            if (blockLog)
+                File.WriteAllText(Path.Combine(dir, ".local"), ""); // a file where the log folder's parent should be
             foreach (var file in withApp ? new[] { "ColorWatcher.exe", "Windows.dll", "ColorKingLV.exe" } : new[] { "ColorWatcher.exe", "Windows.dll" })
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(dir, file));
             var start = new ProcessStartInfo("mono", "ColorWatcher.exe") { WorkingDirectory = dir, UseShellExecute = false };
@@ -118,6 +130,8 @@ public class ColorWatcherTests
             start.EnvironmentVariables["HID_DEVICES_DIR"] = Path.Combine(dir, "hid");
             process = Process.Start(start);
         }
+
+        public bool Running => !process.HasExited;
 
         public string PenFile => Path.Combine(dir, "hid", "HID_FFA0_0001_17EF_60F1");
 
@@ -168,7 +182,8 @@ public class ColorWatcherTests
 
         public void Dispose()
         {
-            process.Kill();
+            if (Running)
+                process.Kill();
             EndApp();
             try { Directory.Delete(dir, true); } catch (IOException) { }
         }
