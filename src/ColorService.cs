@@ -54,7 +54,7 @@ namespace ColorWatcher
         #region Public init properties
         /// <summary>
         /// Pen identifiers; the four HID values below are passed together to the device selector in
-        /// btConnect_Click.
+        /// ConnectColorPen.
         /// </summary>
         public Guid COLOR_PEN_BLE_GUID = new Guid("00001f1f-0000-1000-8000-00805f9b34fb");
         ushort vendorId = 0x17EF;
@@ -275,7 +275,7 @@ namespace ColorWatcher
         {
             await Task.Run(() =>
             {                
-                btConnect_Click();
+                ConnectColorPen();
                 // Scanning continues every 2000 ms after a connection as well, until the app is launched.
                 scanBTTimer.Change(btScanFeq, Timeout.Infinite);
             });
@@ -283,7 +283,7 @@ namespace ColorWatcher
         #endregion Create BT looking Timer
 
         #region Connect to ColorPen
-        public async void btConnect_Click()
+        public async void ConnectColorPen()
         {
             // Only the first device matching usage page, usage, vendor and product is used.
             var devices = await DeviceInformation.FindAllAsync(HidDevice.GetDeviceSelector(usagePage, usageId, vendorId, productId));
@@ -363,7 +363,7 @@ namespace ColorWatcher
                 }
                 catch(Exception)
                 {
-                    // The Searching guard restarts the scan only once per loss. btConnect_Click
+                    // The Searching guard restarts the scan only once per loss. ConnectColorPen
                     // sets Connected again, which re-enables this path.
                     if (coreBTStatus != CoreBTStatus.Searching)
                     {
