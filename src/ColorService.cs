@@ -333,12 +333,12 @@ namespace ColorWatcher
                     else
                     {
                         //Read HID input report
-                        HidInputReport reportB = await hidDevice.GetInputReportAsync(12);
+                        HidInputReport report = await hidDevice.GetInputReportAsync(12);
                         // The colour comes from bytes 2, 4 and 6 as red, green and blue with full
                         // alpha. A report shorter than 7 bytes throws, and the catch below handles
                         // it.
-                        byte[] arrReport = new byte[reportB.Data.Length];
-                        DataReader.FromBuffer(reportB.Data).ReadBytes(arrReport); 
+                        byte[] arrReport = new byte[report.Data.Length];
+                        DataReader.FromBuffer(report.Data).ReadBytes(arrReport); 
                         Color readColor = Color.FromArgb(255, arrReport[2], arrReport[4], arrReport[6]); //ARGB
                         // Reading the same colour again does nothing; only a change counts.
                         if (currentColor != readColor)

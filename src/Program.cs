@@ -30,7 +30,7 @@ namespace ColorWatcher
             bool mutexCreated;
             // Owned from creation. createdNew is false when another instance already holds the
             // name, and Main then returns without starting.
-            _mutex = new System.Threading.Mutex(initiallyOwned: true, name: $"ColorWatcher", createdNew: out mutexCreated);
+            _mutex = new System.Threading.Mutex(initiallyOwned: true, name: "ColorWatcher", createdNew: out mutexCreated);
 
             //Initialize a single instance of the colorService
             if (mutexCreated)
